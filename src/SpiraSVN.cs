@@ -1062,7 +1062,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             int trimAt = 0;
             for (int i = 0; i < Path1.Length; i++)
             {
-                if (Path2.Contains(Path1.Substring(i, Path1.Length - i)))
+                if (Path2.StartsWith(Path1.Substring(i, Path1.Length - i)))
                 {
                     trimAt = i;
                     // Setting i to the length ends the loop at the first, longest match.
@@ -1588,6 +1588,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 // Attempt to connect
                 using (SpiraSVNClient client = new SpiraSVNClient(credentials, LogToFile, connection))
                 {
+                    client.GetInfo(new Uri(connection), out SvnInfoEventArgs info);
                     // If we made it this far, then connection is successful
                     outValue = true;
                 }

@@ -8,7 +8,7 @@ using Branonor.SpiraTest.PlugIns;
 using SharpSvn;
 using SharpSvn.Security;
 using SharpSvn.UI;
-using Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider.SpiraSVN;
+using static Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider.SpiraSVN;
 
 namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
 {
