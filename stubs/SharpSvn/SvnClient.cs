@@ -137,13 +137,13 @@ namespace SharpSvn
         public bool GetDiffSummary(SvnTarget from, SvnTarget to, SvnDiffSummaryArgs args, out Collection<SvnDiffSummaryEventArgs> list)
         {
             list = new Collection<SvnDiffSummaryEventArgs>();
+            // svn names each path by its full URL under the first target; the path is relative to it
+            string fromUri = ((SvnUriTarget)from).Uri.AbsoluteUri.TrimEnd('/');
             foreach (XElement path in RunXml("diff", "--summarize", from.SvnArgument, to.SvnArgument).Root.Element("paths").Elements("path"))
             {
-                // svn names each path by its full URL under the first target
-                string relative = path.Value.Length > ((SvnUriTarget)from).Uri.AbsoluteUri.Length ? path.Value.Substring(((SvnUriTarget)from).Uri.AbsoluteUri.Length + 1) : "";
                 list.Add(new SvnDiffSummaryEventArgs
                 {
-                    Path = Uri.UnescapeDataString(relative),
+                    Path = Uri.UnescapeDataString(path.Value.Substring(fromUri.Length).TrimStart('/')),
                     NodeKind = ParseNodeKind((string)path.Attribute("kind")),
                     DiffKind = ParseDiffKind((string)path.Attribute("item"))
                 });
