@@ -41,6 +41,18 @@ namespace SpiraSVN.Tests
         }
 
         [Fact]
+        public void Initialize_Custom01TurnsTheTraceLogOn()
+        {
+            IVersionControlPlugIn2 host = _plugIn;
+            string trace = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Branonor\SpiraTeam\Subversion\trace.log";
+            File.Delete(trace);
+            host.RetrieveBranches(Initialize());
+            Assert.False(File.Exists(trace));
+            host.RetrieveBranches(host.Initialize(_repository.Url, new NetworkCredential(), null, null, null, "true", "trunk", "branches", "tags", null));
+            Assert.Contains("RetrieveBranches()", File.ReadAllText(trace));
+        }
+
+        [Fact]
         public void TestConnection_AnswersWhetherTheRepositoryAnswers()
         {
             IVersionControlPlugIn2 host = _plugIn;
