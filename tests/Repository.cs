@@ -47,7 +47,7 @@ namespace SpiraSVN.Tests
             return file;
         }
 
-        public static string Run(string program, params string[] arguments)
+        public static void Run(string program, params string[] arguments)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(program, string.Join(" ", arguments.Select(a => "\"" + a + "\"")))
             {
@@ -63,7 +63,6 @@ namespace SpiraSVN.Tests
                 {
                     throw new InvalidOperationException(program + " failed: " + output);
                 }
-                return output;
             }
         }
 

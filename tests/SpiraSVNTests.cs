@@ -28,9 +28,8 @@ namespace SpiraSVN.Tests
         private object Initialize(string url = null, string user = "anonymous", string password = "anonymous", bool standardLayout = true)
         {
             IVersionControlPlugIn2 host = _plugIn;
-            return standardLayout
-                ? host.Initialize(url ?? _repository.Url, new NetworkCredential(user, password), null, null, null, "false", "trunk", "branches", "tags", null)
-                : host.Initialize(url ?? _repository.Url, new NetworkCredential(user, password), null, null, null, "false", "", "", "", null);
+            string Folder(string name) => standardLayout ? name : "";
+            return host.Initialize(url ?? _repository.Url, new NetworkCredential(user, password), null, null, null, "false", Folder("trunk"), Folder("branches"), Folder("tags"), null);
         }
 
         private static string Read(IVersionControlPlugIn2 host, VersionControlFileStream file)

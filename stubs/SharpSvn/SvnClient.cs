@@ -156,11 +156,7 @@ namespace SharpSvn
         /// </summary>
         public bool GetFileVersions(SvnTarget target, SvnFileVersionsArgs args, out Collection<SvnFileVersionEventArgs> list)
         {
-            list = new Collection<SvnFileVersionEventArgs>();
-            foreach (XElement entry in RunXml("log", "--quiet", "--revision", "1:HEAD", target.SvnArgument).Root.Elements("logentry"))
-            {
-                list.Add(new SvnFileVersionEventArgs());
-            }
+            list = new Collection<SvnFileVersionEventArgs>(RunXml("log", "--quiet", "--revision", "1:HEAD", target.SvnArgument).Root.Elements("logentry").Select(entry => new SvnFileVersionEventArgs()).ToList());
             return true;
         }
 
