@@ -488,8 +488,9 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 catch (Exception ex)
                 {
 
-                    string msg = "Error occured in 'RetrieveFilesForRevision()': " + Environment.NewLine + Environment.NewLine + Utilities.DecodeException(ex);
+                    string msg = "Error occured in 'GetFolderFileHierarchy()': " + Environment.NewLine + Environment.NewLine + Utilities.DecodeException(ex);
                     Utilities.TryWriteToEventLog(_eventLog, msg, EventLogEntryType.Error);
+                    throw;
                 }
 
             }
@@ -668,7 +669,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 catch (Exception ex)
                 {
 
-                    string msg = "Error occured in 'RetrieveFilesForRevision()': " + Environment.NewLine + Environment.NewLine + Utilities.DecodeException(ex);
+                    string msg = "Error occured in 'getFolders()': " + Environment.NewLine + Environment.NewLine + Utilities.DecodeException(ex);
                     Utilities.TryWriteToEventLog(_eventLog, msg, EventLogEntryType.Error);
                 }
 

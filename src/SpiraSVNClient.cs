@@ -311,10 +311,14 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 // into the thrown exception instead.
                 logMessage += ex.Message;
                 // Opened in append mode, so the file keeps growing across runs; a failed write
-                // here throws out of HandleError before the typed error below.
-                StreamWriter sw = new StreamWriter(_tempDir + "\\trace.log", true);
-                sw.WriteLine(logMessage);
-                sw.Close();
+                // is ignored so that the typed error below is still thrown.
+                try
+                {
+                    StreamWriter sw = new StreamWriter(_tempDir + "\\trace.log", true);
+                    sw.WriteLine(logMessage);
+                    sw.Close();
+                }
+                catch { }
             }
 
             //Now see if we have some specific error messages
@@ -346,10 +350,14 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             if (_EnableTrace)
             {
                 // Append mode, and the writer is closed right away so the file is not held open
-                // between entries.
-                StreamWriter sw = new StreamWriter(_tempDir + "\\trace.log", true);
-                sw.WriteLine(message);
-                sw.Close();
+                // between entries. A failed write is ignored, so logging never stops the call.
+                try
+                {
+                    StreamWriter sw = new StreamWriter(_tempDir + "\\trace.log", true);
+                    sw.WriteLine(message);
+                    sw.Close();
+                }
+                catch { }
             }
         }
 

@@ -41,6 +41,11 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
 				//Add a separator
 				return path1 + "/" + path2;
 			}
+			//Both have a separator, so drop the second one
+			if (path1.EndsWith("/") && path2.StartsWith("/"))
+			{
+				return path1 + path2.Substring(1);
+			}
 			//Use prefix as given
 			return path1 + path2;
 		}

@@ -30,6 +30,7 @@ namespace SpiraSVN.Tests
             Assert.Equal("a/b", Utilities.CombinePath("a", "b"));
             Assert.Equal("a/b", Utilities.CombinePath("a/", "b"));
             Assert.Equal("a/b", Utilities.CombinePath("a", "/b"));
+            Assert.Equal("a/b", Utilities.CombinePath("a/", "/b"));
         }
 
         [Fact]
