@@ -310,15 +310,9 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 // Logs only the top-level message; the detailed text from DecodeException goes
                 // into the thrown exception instead.
                 logMessage += ex.Message;
-                // Opened in append mode, so the file keeps growing across runs; a failed write
-                // is ignored so that the typed error below is still thrown.
-                try
-                {
-                    StreamWriter sw = new StreamWriter(_tempDir + "\\trace.log", true);
-                    sw.WriteLine(logMessage);
-                    sw.Close();
-                }
-                catch { }
+                // Appended through writeLog, so the file keeps growing across runs; a failed write
+                // is ignored there, so the typed error below is still thrown.
+                writeLog(logMessage);
             }
 
             //Now see if we have some specific error messages
