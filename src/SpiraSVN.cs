@@ -270,8 +270,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         // Maps a Subversion diff kind to the file action
         VersionControlFile.VersionControlActionEnum getSpiraAction(SvnDiffKind SVNAction)
         {
-            VersionControlFile.VersionControlActionEnum outValue;
-            outValue = VersionControlFile.VersionControlActionEnum.Unknown;
+            VersionControlFile.VersionControlActionEnum outValue = VersionControlFile.VersionControlActionEnum.Unknown;
             switch (SVNAction)
             {
                 case SvnDiffKind.Added:
@@ -295,8 +294,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         /// </summary>
         VersionControlFile.VersionControlActionEnum getSpiraAction(SvnChangeAction svnChangeAction)
         {
-            VersionControlFile.VersionControlActionEnum outValue;
-            outValue = VersionControlFile.VersionControlActionEnum.Unknown;
+            VersionControlFile.VersionControlActionEnum outValue = VersionControlFile.VersionControlActionEnum.Unknown;
             switch (svnChangeAction)
             {
                 case SvnChangeAction.Add:
@@ -322,9 +320,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         // Private Inner function of CloseFile
         private bool deleteFile(string inString)
         {
-            bool outValue = false;
-
-            outValue = true;
+            bool outValue = true;
             try
             {
                 File.Delete(inString);
@@ -360,8 +356,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             {
                 SvnCheckOutArgs checkOutArgs = new SvnCheckOutArgs();
                 checkOutArgs.Revision = SpiraSVNClient.getRevision(revKey);
-
-                outValue = null;
             }
 
             writeTrace("getFileStream", "Exit", inTok);
@@ -374,7 +368,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             VersionControlFile fileInfo = null;
 
             writeTrace("getFileInformation", "Enter (tok, \"" + fileKey + "\", \"" + revKey + "\")", inTok);
-            fileInfo = null;
             using (SpiraSVNClient client = new SpiraSVNClient(inTok.credentials, inTok.custom.LogToFile, inTok.connection))
             {
 
@@ -850,12 +843,10 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         // Private inner function of OpenFile.
         private VersionControlFileStream SaveAndOpenFile(Token inTok, string fileKey, string revKey)
         {
-            VersionControlFileStream outFile = null;
-
             writeTrace("SaveAndOpenFile", "Enter (tok, \"" + fileKey + "\", \"" + revKey + "\")", inTok);
 
 
-            outFile = new VersionControlFileStream();
+            VersionControlFileStream outFile = new VersionControlFileStream();
             using (SpiraSVNClient client = new SpiraSVNClient(inTok.credentials, inTok.custom.LogToFile, inTok.connection))
             {
                 string XX_folderKey = null;
@@ -1255,7 +1246,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                         foreach (VersionControlFolder item in vcs)
                         {
                             VersionControlBranch rev = new VersionControlBranch();
-                            rev = new VersionControlBranch();
                             // Keys are relative to the connection, e.g. "branches/feature1",
                             // matching how branchKey is combined with the connection elsewhere.
                             rev.BranchKey = Utilities.CombinePath(tok.custom.Branches, item.Name);
@@ -1270,7 +1260,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                         foreach (VersionControlFolder item in vct)
                         {
                             VersionControlBranch rev = new VersionControlBranch();
-                            rev = new VersionControlBranch();
                             rev.BranchKey = Utilities.CombinePath(tok.custom.Tags, item.Name);
                             rev.IsDefault = false;
                             revCollection.Add(rev);
@@ -1494,7 +1483,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         public object Initialize(String connection, NetworkCredential credentials, Dictionary<String, String> parameters, EventLog eventLog, String cacheFolder, String custom01, String custom02, String custom03, String custom04, String custom05)
         {
             object token = null;
-            token = null;
             Token tok = new Token();
 
             try
@@ -1529,7 +1517,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 tok.custom.Tags= custom04;
                 tok.custom.Custom05= custom05;
 
-                token = (object)tok;
+                token = tok;
 
             }
             catch (Exception ex)

@@ -252,9 +252,8 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         public static SvnRevision getRevision(string inRevisionNum)
         {
             //Initialize the return object
-            SvnRevision revision;
             // Stays null for non-numeric input, unlike getTarget, which falls back to revision 0.
-            revision = null;
+            SvnRevision revision = null;
 
             //Encapsulate in try-catch to keep errors from propagation
             try
@@ -367,9 +366,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             //Assume false
             bool success = false;
 
-            //Initialize the list
-            success = false;
-
             //Call the SVN client
             try
             {
@@ -405,9 +401,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             //Assume false
             bool success = false;
 
-            //Initialize the info
-            success = false;
-
             //Call the SVN client
             try
             {
@@ -440,9 +433,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             //Assume false
             bool success = false;
 
-            //Initialize the return value list
-            success = false;
-
             //Call the SVN client
             try
             {
@@ -473,9 +463,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         {
             //Assume false
             bool success = false;
-
-            //Initialize the list
-            success = false;
 
             //Call the SVN client
             try
@@ -508,9 +495,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             //Assume false
             bool success = false;
 
-            //Initialize the list
-            success = false;
-
             //Call the SVN client
             try
             {
@@ -541,9 +525,6 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         {
             //Assume false
             bool success = false;
-
-            //Initialize the list
-            success = false;
 
             //Call the SVN client
             try
