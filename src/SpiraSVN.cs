@@ -179,11 +179,11 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                         //  Should only be one changed item.
                         foreach (SvnChangeItem changeItem in ((SvnLogEventArgs)fileItem).ChangedPaths)
                         {
-                            Uri x = new Uri(inTok.connection);
+                            Uri connectionUri = new Uri(inTok.connection);
                             // Rebuilt from scheme and host only, so the change path, which starts
                             // at the repository root, is not appended to the connection's own
                             // path.
-                            string absoluteRequest = x.Scheme + Uri.SchemeDelimiter + x.Host + "/" + changeItem.Path;
+                            string absoluteRequest = connectionUri.Scheme + Uri.SchemeDelimiter + connectionUri.Host + "/" + changeItem.Path;
                             fileName = getFileName(absoluteRequest, namesHaveFullPath);
                             fileKey = new Uri(inTok.connection + "/" + changeItem.Path).AbsoluteUri;
                             nodeKind = changeItem.NodeKind;
@@ -192,8 +192,8 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                     else if (fileItem is SvnDiffSummaryEventArgs)
                     {
                         SvnDiffSummaryEventArgs fileItemConvert = (SvnDiffSummaryEventArgs)fileItem;
-                        Uri x = new Uri(inTok.connection);
-                        string absoluteRequest = x.Scheme + Uri.SchemeDelimiter + x.Host + "/" + fileItemConvert.Path;
+                        Uri connectionUri = new Uri(inTok.connection);
+                        string absoluteRequest = connectionUri.Scheme + Uri.SchemeDelimiter + connectionUri.Host + "/" + fileItemConvert.Path;
                         fileName = getFileName(absoluteRequest, namesHaveFullPath);
                         fileKey = new Uri(inTok.connection + "/" + fileItemConvert.Path).AbsoluteUri;
                         nodeKind = fileItemConvert.NodeKind;
@@ -318,16 +318,16 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         }
 
         // Private Inner function of CloseFile
-        private bool deleteFile(string inString)
+        private bool deleteFile(string filePath)
         {
             bool outValue = true;
             try
             {
-                File.Delete(inString);
+                File.Delete(filePath);
             }
             catch (Exception individualException)
             {
-                string message = "Error deleting file '" + inString + "':";
+                string message = "Error deleting file '" + filePath + "':";
                 message += "\r\n" + individualException.Message;
                 Exception caught = individualException;
                 while (caught.InnerException != null)
@@ -372,45 +372,45 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             {
 
                 // Get file information from a given fileKey and/or revKey
-                SvnTarget info = null;
+                SvnTarget target = null;
 
                 // Get target
                 writeTrace("getFileInformation", "Getting Target...", inTok);
                 if (string.IsNullOrEmpty(revKey))
                 {
-                    info = SpiraSVNClient.getTarget(fileKey);
+                    target = SpiraSVNClient.getTarget(fileKey);
                 }
                 else
                 {
-                    info = SpiraSVNClient.getTarget(fileKey, revKey);
+                    target = SpiraSVNClient.getTarget(fileKey, revKey);
                 }
 
                 // Convert into file.
-                if (info != null)
+                if (target != null)
                 {
 
-                    writeTrace("getFileInformation", "Got Target: " + info.FileName, inTok);
+                    writeTrace("getFileInformation", "Got Target: " + target.FileName, inTok);
 
                     writeTrace("getFileInformation", "Getting Info...", inTok);
-                    SvnInfoEventArgs temp = null;
+                    SvnInfoEventArgs info = null;
                     // GetInfo throws when the path does not exist at that revision; callers catch
                     // this to try other revisions.
-                    client.GetInfo(info, out temp);
+                    client.GetInfo(target, out info);
                     writeTrace("getFileInformation", "Got Info!", inTok);
-                    if (temp != null)
+                    if (info != null)
                     {
                         fileInfo = new VersionControlFile()
                         {
-                            Author = Utilities.GetSafeAuthorName(temp.LastChangeAuthor),
-                            Revision = temp.LastChangeRevision.ToString(),
-                            LastUpdated = temp.LastChangeTime,
-                            FileKey = temp.Uri.AbsoluteUri,
-                            Name = temp.Path,
-                            RevisionKey = temp.LastChangeRevision.ToString()
+                            Author = Utilities.GetSafeAuthorName(info.LastChangeAuthor),
+                            Revision = info.LastChangeRevision.ToString(),
+                            LastUpdated = info.LastChangeTime,
+                            FileKey = info.Uri.AbsoluteUri,
+                            Name = info.Path,
+                            RevisionKey = info.LastChangeRevision.ToString()
                         };
                         fileInfo.Revision = fileInfo.RevisionKey;
                         // RepositorySize is a long; files of 2 GB or more overflow the int cast.
-                        fileInfo.Size = (int)temp.RepositorySize;
+                        fileInfo.Size = (int)info.RepositorySize;
                         fileInfo.Action = VersionControlFile.VersionControlActionEnum.Unknown;
                     }
                     else
@@ -531,10 +531,10 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 logArgs.RetrieveMergedRevisions = false;
                 logArgs.StrictNodeHistory = false;
 
-                Collection<SvnLogEventArgs> diffList = new Collection<SvnLogEventArgs>();
-                client.GetLog(checkForRoot, logArgs, out diffList);
+                Collection<SvnLogEventArgs> logList = new Collection<SvnLogEventArgs>();
+                client.GetLog(checkForRoot, logArgs, out logList);
 
-                List<VersionControlFile> testList = applyFiltersAndSortFiles(inTok, diffList, true, revKey, branchKey);
+                List<VersionControlFile> fileList = applyFiltersAndSortFiles(inTok, logList, true, revKey, branchKey);
 
 
 
@@ -545,7 +545,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                     {
                         pathPart = pathPart.Substring(0, pathPart.Length - 1);
                     }
-                    foreach (VersionControlFile item in testList)
+                    foreach (VersionControlFile item in fileList)
                     {
                         // Split off path part of file, which should be 1 item after 'Root' and might repeat itself.
                         // This is a known bug in SVN.
@@ -561,15 +561,15 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 {
 
                     string message = "Outgoing files:";
-                    if (testList.Count == 0)
+                    if (fileList.Count == 0)
                     {
                         message += "\r\n" + "0: No files.";
                     }
                     else
                     {
-                        for (int cnt = 0; cnt <= (testList.Count - 1); cnt++)
+                        for (int cnt = 0; cnt <= (fileList.Count - 1); cnt++)
                         {
-                            message += "\r\n" + cnt.ToString() + ": " + testList[cnt].FileKey + "," + testList[cnt].RevisionKey + "," + testList[cnt].Author;
+                            message += "\r\n" + cnt.ToString() + ": " + fileList[cnt].FileKey + "," + fileList[cnt].RevisionKey + "," + fileList[cnt].Author;
                         }
                     }
                     writeTrace("getFilesInRevision()", message, inTok);
@@ -577,7 +577,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 }
                 // End debug
 
-                return testList;
+                return fileList;
             }
         }
 
@@ -700,12 +700,12 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 logArgs.StrictNodeHistory = false;
                 logArgs.Start = new SvnRevision(revision);
                 logArgs.End = new SvnRevision(revision);
-                Collection<SvnLogEventArgs> diffList = new Collection<SvnLogEventArgs>();
-                client.GetLog(new Uri(inTok.connection), logArgs, out diffList);
+                Collection<SvnLogEventArgs> logList = new Collection<SvnLogEventArgs>();
+                client.GetLog(new Uri(inTok.connection), logArgs, out logList);
 
-                if (diffList.Count > 0)
+                if (logList.Count > 0)
                 {
-                    SvnLogEventArgs cv = diffList[0];
+                    SvnLogEventArgs cv = logList[0];
                     outRevision = new VersionControlRevision();
                     outRevision.Author = cv.Author;
                     outRevision.ContentChanged = true;
@@ -747,11 +747,11 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                     checkForRoot = new Uri(Utilities.CombinePath(inTok.connection, branchKey));
                 }
 
-                Collection<SvnLogEventArgs> diffList = new Collection<SvnLogEventArgs>();
-                client.GetLog(checkForRoot, logArgs, out diffList);
+                Collection<SvnLogEventArgs> logList = new Collection<SvnLogEventArgs>();
+                client.GetLog(checkForRoot, logArgs, out logList);
 
                 outList = new List<VersionControlRevision>();
-                foreach (SvnLogEventArgs cv in diffList)
+                foreach (SvnLogEventArgs cv in logList)
                 {
                     VersionControlRevision rev = new VersionControlRevision();
                     rev.Author = cv.Author;
@@ -788,14 +788,14 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 {
                     checkForRoot = new Uri(Utilities.CombinePath(inTok.connection, branchKey));
                 }
-                Collection<SvnLogEventArgs> diffList = new Collection<SvnLogEventArgs>();
-                client.GetLog(checkForRoot, logArgs, out diffList);
+                Collection<SvnLogEventArgs> logList = new Collection<SvnLogEventArgs>();
+                client.GetLog(checkForRoot, logArgs, out logList);
 
                 
 
 
                 outList = new List<VersionControlRevision>();
-                foreach (SvnLogEventArgs cv in diffList)
+                foreach (SvnLogEventArgs cv in logList)
                 {
                     VersionControlRevision rev = new VersionControlRevision();
                     rev.Author = Utilities.GetSafeAuthorName(cv.Author);
@@ -849,12 +849,12 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             VersionControlFileStream outFile = new VersionControlFileStream();
             using (SpiraSVNClient client = new SpiraSVNClient(inTok.credentials, inTok.custom.LogToFile, inTok.connection))
             {
-                string XX_folderKey = null;
+                string folderKey = null;
                 VersionControlFolder folder = getParentFolder(inTok, fileKey);
                 if (folder != null)
                 {
-                    XX_folderKey = folder.FolderKey;
-                    writeTrace("SaveAndOpenFile", "FolderKey: " + XX_folderKey + "", inTok);
+                    folderKey = folder.FolderKey;
+                    writeTrace("SaveAndOpenFile", "FolderKey: " + folderKey + "", inTok);
                 }
                 else
                 {
@@ -865,24 +865,24 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 // Export to file.
                 string tempPath = _tempDir + Path.GetRandomFileName();
                 writeTrace("SaveAndOpenFile", "TempPath: " + tempPath + "", inTok);
-                SvnUriTarget suri = null;
+                SvnUriTarget exportTarget = null;
                 // An empty revKey exports HEAD; otherwise it must parse as a long.
                 if (revKey != null && !String.IsNullOrEmpty(revKey))
                 {
-                    suri = new SvnUriTarget(fileKey, new SvnRevision(Convert.ToInt64(revKey)));
+                    exportTarget = new SvnUriTarget(fileKey, new SvnRevision(Convert.ToInt64(revKey)));
                 }
                 else
                 {
-                    suri = new SvnUriTarget(fileKey);
+                    exportTarget = new SvnUriTarget(fileKey);
                 }
-                SvnExportArgs ea = new SvnExportArgs();
-                ea.Overwrite = true;  // Because we always get the same exact filename, overwrite.
-                ea.IgnoreExternals = false;
+                SvnExportArgs exportArgs = new SvnExportArgs();
+                exportArgs.Overwrite = true;  // Because we always get the same exact filename, overwrite.
+                exportArgs.IgnoreExternals = false;
                 try
                 {
-                    client.Export(suri, tempPath, ea);
+                    client.Export(exportTarget, tempPath, exportArgs);
                     outFile.RevisionKey = revKey;
-                    outFile.FileKey = XX_folderKey;
+                    outFile.FileKey = folderKey;
                     outFile.LocalPath = tempPath;
                     // FileShare.None keeps the temp file locked until the stream is closed, so
                     // CloseFile must close the stream before deleting.
@@ -1223,7 +1223,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             Token tok = (Token)token;
             writeTrace("RetrieveBranches()", "Enter", tok);
 
-            List<VersionControlBranch> revCollection = new List<VersionControlBranch>();
+            List<VersionControlBranch> branches = new List<VersionControlBranch>();
 
             // Subversion does not work well with the branches because they don't have
             // a way to distinguish between a folder and branch.
@@ -1238,31 +1238,31 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                     // and log paths built from it point at that folder.
                     trunk.BranchKey = tok.custom.Trunk;
                     trunk.IsDefault = true;
-                    revCollection.Add(trunk);
+                    branches.Add(trunk);
                     // Add all entries in Branches
-                    List<VersionControlFolder> vcs = getFolders(tok, Utilities.CombinePath(tok.connection, tok.custom.Branches));
-                    if (vcs != null && vcs.Count > 0)
+                    List<VersionControlFolder> branchFolders = getFolders(tok, Utilities.CombinePath(tok.connection, tok.custom.Branches));
+                    if (branchFolders != null && branchFolders.Count > 0)
                     {
-                        foreach (VersionControlFolder item in vcs)
+                        foreach (VersionControlFolder item in branchFolders)
                         {
-                            VersionControlBranch rev = new VersionControlBranch();
+                            VersionControlBranch branch = new VersionControlBranch();
                             // Keys are relative to the connection, e.g. "branches/feature1",
                             // matching how branchKey is combined with the connection elsewhere.
-                            rev.BranchKey = Utilities.CombinePath(tok.custom.Branches, item.Name);
-                            rev.IsDefault = false;
-                            revCollection.Add(rev);
+                            branch.BranchKey = Utilities.CombinePath(tok.custom.Branches, item.Name);
+                            branch.IsDefault = false;
+                            branches.Add(branch);
                         }
                     }
                     // Add all entries in Tags
-                    List<VersionControlFolder> vct = getFolders(tok, Utilities.CombinePath(tok.connection, tok.custom.Tags));
-                    if (vct != null && vct.Count > 0)
+                    List<VersionControlFolder> tagFolders = getFolders(tok, Utilities.CombinePath(tok.connection, tok.custom.Tags));
+                    if (tagFolders != null && tagFolders.Count > 0)
                     {
-                        foreach (VersionControlFolder item in vct)
+                        foreach (VersionControlFolder item in tagFolders)
                         {
-                            VersionControlBranch rev = new VersionControlBranch();
-                            rev.BranchKey = Utilities.CombinePath(tok.custom.Tags, item.Name);
-                            rev.IsDefault = false;
-                            revCollection.Add(rev);
+                            VersionControlBranch branch = new VersionControlBranch();
+                            branch.BranchKey = Utilities.CombinePath(tok.custom.Tags, item.Name);
+                            branch.IsDefault = false;
+                            branches.Add(branch);
                         }
                     }
                 }
@@ -1274,7 +1274,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                     // building is skipped since StandardLayout is false.
                     trunk.BranchKey = "Trunk";
                     trunk.IsDefault = true;
-                    revCollection.Add(trunk);
+                    branches.Add(trunk);
                 }
             }
             catch (Exception ex)
@@ -1285,7 +1285,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 throw;
             }
             writeTrace("RetrieveBranches()", "Exit", tok);
-            return revCollection;
+            return branches;
         }
 
         /// <summary>
@@ -1427,15 +1427,15 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                 _deleteList = failedList;
 
                 // Now delete this file
-                bool GotIt = true;
+                bool tryAgain = true;
 
-                int Sec = 0;
-                while (GotIt)
+                int attempt = 0;
+                while (tryAgain)
                 {
-                    Sec++;
+                    attempt++;
                     // Up to five tries, 500 ms apart, so about two seconds at most before the path
                     // is queued.
-                    if (Sec <= 5)
+                    if (attempt <= 5)
                     {
                         // Delete the file
                         if (!deleteFile(versionControlFileStream.LocalPath))
@@ -1445,13 +1445,13 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
                         }
                         else
                         {
-                            GotIt = false;
+                            tryAgain = false;
                         }
                     }
                     else
                     {
                         // Timeout, add it to the list of outstanding ones and forget it.
-                        GotIt = false;
+                        tryAgain = false;
                         _deleteList.Add(versionControlFileStream.LocalPath);
                     }
                 }

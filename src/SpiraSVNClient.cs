@@ -120,10 +120,10 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         /// Disposal method overridden to log it
         /// </summary>
         /// <param name="disposing"></param>
-        protected override void Dispose(bool value)
+        protected override void Dispose(bool disposing)
         {
             //Call the base method
-            base.Dispose(value);
+            base.Dispose(disposing);
             // Logs after the base disposal, so this entry is written even though the SVN client is
             // already released.
             writeLog("SpiraSVNClient:Disposed");
@@ -135,7 +135,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
         /// </summary>
         /// <param name="url">the URL to convert</param>
         /// <returns>The SvnTarget</returns>
-        public static SvnTarget getTarget(string inString)
+        public static SvnTarget getTarget(string inUrl)
         {
             //Initialize the return object
             SvnTarget retTarget = null;
@@ -145,7 +145,7 @@ namespace Branonor.SpiraTeam.PlugIns.VersionControl.SubversionProvider
             {
                 // Any failure, such as a null or relative address that Uri rejects, yields null,
                 // so callers must check the result.
-                retTarget = new SvnUriTarget(new Uri(inString), SvnRevision.Head);
+                retTarget = new SvnUriTarget(new Uri(inUrl), SvnRevision.Head);
             }
             catch
             {
